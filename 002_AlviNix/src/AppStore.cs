@@ -127,7 +127,7 @@ internal sealed partial class AppStore : IDisposable
                 app.Package.Sha256, app.Package.Size);
             var executable = Path.Combine(staging, package.File);
             await FetchVerifiedAsync(package, executable, app.Name, progress, cancellation);
-            await using (var executableFile = File.OpenRead(executable))
+            using (var executableFile = File.OpenRead(executable))
                 CheckExecutable(executableFile);
             if (app.Package.NoticeFile is { } noticeFile)
                 await FetchVerifiedAsync(new(app.Package.NoticeUrl!, noticeFile,
@@ -137,7 +137,7 @@ internal sealed partial class AppStore : IDisposable
             progress.Report(new("Activating " + app.Name, 100));
             // CreateNew with WriteThrough makes the marker a fresh file whose contents reach disk
             // before it replaces installed.json.
-            await using (var record = new FileStream(marker, FileMode.CreateNew, FileAccess.Write,
+            using (var record = new FileStream(marker, FileMode.CreateNew, FileAccess.Write,
                 FileShare.None, 4096, FileOptions.WriteThrough | FileOptions.Asynchronous))
             {
                 await JsonSerializer.SerializeAsync(record, new InstalledApp(generation, app),
@@ -191,7 +191,7 @@ internal sealed partial class AppStore : IDisposable
         var directory = Path.Combine(AppDirectory(id), current.Generation);
         var executable = Path.Combine(directory, current.App.Package.File);
         Paths.CheckFile(executable);
-        await using var file = new FileStream(executable, FileMode.Open, FileAccess.Read, FileShare.Read,
+        using var file = new FileStream(executable, FileMode.Open, FileAccess.Read, FileShare.Read,
             256 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
         progress.Report(new("Verifying " + current.App.Name));
         // The installed file is re-hashed right before launch, from the same open handle whose
@@ -291,7 +291,7 @@ internal sealed partial class AppStore : IDisposable
         {
             if (catalog.FindBundledFile(artifact.File) is { } bundled)
             {
-                await using var source = new FileStream(bundled, FileMode.Open, FileAccess.Read,
+                using var source = new FileStream(bundled, FileMode.Open, FileAccess.Read,
                     FileShare.Read, 256 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
                 await WriteVerifiedAsync(source, destination, artifact, "Installing " + label,
                     progress, cancellation);
@@ -316,7 +316,7 @@ internal sealed partial class AppStore : IDisposable
         // caught by the byte count in CopyAndVerifyAsync.
         if (response.Content.Headers.ContentLength is { } length && length != artifact.Size)
             throw new InvalidDataException("The download size differs from the catalog.");
-        await using var downloaded = await response.Content.ReadAsStreamAsync(timeout.Token);
+        using var downloaded = await response.Content.ReadAsStreamAsync(timeout.Token);
         await WriteVerifiedAsync(downloaded, destination, artifact, "Downloading " + label,
             progress, timeout.Token);
     }
@@ -325,7 +325,7 @@ internal sealed partial class AppStore : IDisposable
         Artifact artifact, string phase, IProgress<TransferProgress> progress,
         CancellationToken cancellation)
     {
-        await using var file = new FileStream(destination, FileMode.Create, FileAccess.Write,
+        using var file = new FileStream(destination, FileMode.Create, FileAccess.Write,
             FileShare.None, 256 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
         progress.Report(new(phase, 0));
         await CopyAndVerifyAsync(source, file, artifact.Size, artifact.Sha256,
@@ -358,7 +358,7 @@ internal sealed partial class AppStore : IDisposable
                 if (size > expectedSize)
                     throw new InvalidDataException("The file exceeded its verified size.");
                 var chunk = pool.AsMemory(0, read);
-                hash.AppendData(chunk.Span);
+                hash.AppendData(pool, 0, read);
                 if (destination is not null)
                     await destination.WriteAsync(chunk, cancellation);
                 // Example: 50 MiB read of a 200 MiB package gives 25; progress is reported only

@@ -66,7 +66,7 @@ internal sealed class CatalogClient : IDisposable
         request.Headers.CacheControl = new CacheControlHeaderValue { NoCache = true };
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         response.EnsureSuccessStatusCode();
-        await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
+        using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
         var release = await HubRelease.ReadAsync(stream, timeout.Token);
         timeout.Token.ThrowIfCancellationRequested();
         // Only a strictly newer version is returned; an equal or older release yields null.
@@ -79,14 +79,9 @@ internal sealed class CatalogClient : IDisposable
         using var response = await http.GetAsync(CatalogUrl, HttpCompletionOption.ResponseHeadersRead,
             cancellation);
         response.EnsureSuccessStatusCode();
-        await using var stream = await response.Content.ReadAsStreamAsync(cancellation);
+        using var stream = await response.Content.ReadAsStreamAsync(cancellation);
         var apps = await ReadCatalogAsync(stream, cancellation);
-        // Bundled names are collected only when packages/ exists, yet the search starts at the
-        // launcher directory, so matching files anywhere below it are listed by bare file name.
-        return new Library(apps, Directory.Exists(Path.Combine(directory, "packages"))
-            ? Directory.EnumerateFiles(directory, "*.rbxm", SearchOption.AllDirectories)
-                .Select(Path.GetFileName).OfType<string>().ToHashSet(StringComparer.Ordinal)
-            : []);
+        return new Library(apps, CatalogUrl.Host);
     }
 
     internal async Task<HttpResponseMessage> DownloadAsync(string url, CancellationToken cancellation)

@@ -38,10 +38,10 @@ internal sealed partial class AppStore
             using var response = await catalog.DownloadAsync(release.Url, timeout.Token);
             if (response.Content.Headers.ContentLength is { } length && length != release.Size)
                 throw new InvalidDataException("The Hub setup size differs from the release manifest.");
-            await using var downloaded = await response.Content.ReadAsStreamAsync(timeout.Token);
+            using var downloaded = await response.Content.ReadAsStreamAsync(timeout.Token);
             await WriteVerifiedAsync(downloaded, executable, new(release.Url, "AlviNixSetup.exe",
                 release.Sha256, release.Size), "Downloading Hub update", progress, timeout.Token);
-            await using (var checkedFile = File.OpenRead(executable))
+            using (var checkedFile = File.OpenRead(executable))
                 CheckExecutable(checkedFile, windowsX64: true);
             // Tagging the file with its download URL lets Windows treat it as internet content
             // when launched through the shell.
@@ -64,7 +64,7 @@ internal sealed partial class AppStore
             // The staged file is opened again and re-verified, so the setup that starts is the one
             // that matched the release hash.
             Paths.CheckFile(executable);
-            await using var file = new FileStream(executable, FileMode.Open, FileAccess.Read, FileShare.Read,
+            using var file = new FileStream(executable, FileMode.Open, FileAccess.Read, FileShare.Read,
                 256 * 1024, FileOptions.SequentialScan | FileOptions.Asynchronous);
             progress.Report(new("Verifying Hub setup"));
             await CopyAndVerifyAsync(file, null, release.Size, release.Sha256, _ => { }, cancellation);
@@ -98,6 +98,9 @@ internal sealed partial class AppStore
         }
         return setup;
     }
+
+    private static void MarkInternetOrigin(string file, string url)
+        => File.WriteAllText(file + ":Zone.Identifier", "[ZoneTransfer]\r\nZoneId=3\r\nHostUrl=" + url + "\r\n");
 
     private static void ClearPreviousHubUpdates(string directory)
     {

@@ -839,6 +839,16 @@ internal sealed class HubForm : Form
         }
     }
 
+    /// <summary>
+    /// Scales a logical size by the display's DPI, 96 being 100 %; Mono's Control has no such
+    /// member.
+    /// </summary>
+    private static new int LogicalToDeviceUnits(int value)
+    {
+        using var screen = Graphics.FromHwnd(IntPtr.Zero);
+        return (int)Math.Round(value * screen.DpiX / 96);
+    }
+
     private static Label Caption(string text, Color color, float size, bool bold = false) => new()
     {
         AutoSize = true,
@@ -889,9 +899,13 @@ internal sealed class HubForm : Form
         {
             get
             {
+#if NET9_0_OR_GREATER
+#if NET9_0_OR_GREATER
 #pragma warning disable WFO5001
                 SetStyle(ControlStyles.ApplyThemingImplicitly, true);
 #pragma warning restore WFO5001
+#endif
+#endif
                 return base.CreateParams;
             }
         }
@@ -931,6 +945,8 @@ internal sealed class HubForm : Form
         /// repaints.
         /// </summary>
         internal void SetCount(int value) => count = value;
+
+        private new int LogicalToDeviceUnits(int value) => HubForm.LogicalToDeviceUnits(value);
 
         /// <summary>
         /// The app count is drawn right-aligned inside the 28 px right padding that keeps the

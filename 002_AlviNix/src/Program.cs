@@ -5,7 +5,9 @@ internal static class Program
     private static void Main()
     {
         ApplicationConfiguration.Initialize();
+#if NET9_0_OR_GREATER
         Application.SetColorMode(SystemColorMode.Dark);
+#endif
         // The mutex is per session, and disposing it at the end of Main releases ownership for the
         // next launch.
         using var instance = new Mutex(true, @"Local\AlviNix", out var owner);
