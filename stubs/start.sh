@@ -2,7 +2,7 @@
 # Starts the stand-in for https://cylara.example, the maker's download server, which cannot be had
 # here. Run as root. It makes a CA and a certificate for cylara.example (once, in stubs/keys),
 # trusts the CA for Mono, points cylara.example at 127.0.0.1, fills stubs/served with the catalog
-# and its stand-in apps, then serves that folder over HTTPS until stopped. A file changed in
+# and its stand-in apps and a Hub release (a setup built with a higher version), then serves that folder over HTTPS until stopped. A file changed in
 # stubs/served is what the Hub gets next.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
@@ -49,5 +49,13 @@ cat > "$served/downloads/catalog.json" <<JSON
       "package": { $(package cylara-files CylaraFiles.exe) } }
   ]
 }
+JSON
+# The Hub release: this repository's setup, built with a higher version, and its manifest.
+hub_version=1.6.0
+dotnet build "$here/../003_CylaraSetup/AlviNixSetup.csproj" -c Release -p:Version=$hub_version -v quiet -nologo
+mkdir -p "$served/downloads/hub/$hub_version"
+cp "$here/../003_CylaraSetup/bin/Release/net48/AlviNixSetup.exe" "$served/downloads/hub/$hub_version/"
+cat > "$served/downloads/hub-release.json" <<JSON
+{ $(package hub/$hub_version AlviNixSetup.exe | sed 's/"file": "[^"]*", //'), "version": "$hub_version" }
 JSON
 exec python3 "$here/server.py" "$served" "$keys/server.crt" "$keys/server.key"

@@ -79,12 +79,12 @@ namespace Cylara.Setup
             string setup = Path.GetFullPath(executable);
             string updateFolder = Path.GetDirectoryName(setup);
             Guid updateId;
-            // The update setup must sit at exactly Root\Updates\<32-hex-digit GUID>\CyvoVel.exe.
+            // The update setup must sit at exactly Root\Updates\<32-hex-digit GUID>\AlviNixSetup.exe.
             // Any other location is refused before anything is touched.
             if (updateFolder == null || !string.Equals(Path.GetDirectoryName(updateFolder),
                     Path.Combine(paths.Root, "Updates"), StringComparison.OrdinalIgnoreCase) ||
                 !Guid.TryParseExact(Path.GetFileName(updateFolder), "N", out updateId) ||
-                !string.Equals(Path.GetFileName(setup), "CyvoVel.exe", StringComparison.OrdinalIgnoreCase))
+                !string.Equals(Path.GetFileName(setup), "AlviNixSetup.exe", StringComparison.OrdinalIgnoreCase))
             {
                 throw new IOException("The saved Hub update is unavailable. Check for the update again in Cylara Hub.");
             }

@@ -208,6 +208,30 @@ public sealed class HubTests : IDisposable
         Assert.Null(await store.CheckHubUpdateStrictAsync(new Version(1, 6, 0), default));
     }
 
+    [Fact]
+    public async Task Hub_update_stages_the_x64_setup_and_refuses_an_AnyCPU_exe()
+    {
+        var setup = File.ReadAllBytes(typeof(Cylara.Setup.SetupOperations).Assembly.Location);
+        server.Files[TestServer.Downloads + "hub/1.6.0/AlviNixSetup.exe"] = setup;
+        server.Files[TestServer.Downloads + "hub/1.5.0/AlviNixSetup.exe"] = HubExe;
+        var staged = await store.StageHubUpdateAsync(new HubRelease("1.6.0", TestServer.Downloads + "hub/1.6.0/AlviNixSetup.exe", setup.Length, Sha256(setup)), Quiet, default);
+        Assert.Equal(setup, File.ReadAllBytes(staged));
+        Assert.Contains("ZoneId=3", File.ReadAllText(staged + ":Zone.Identifier"));
+        await Assert.ThrowsAsync<InvalidDataException>(() => store.StageHubUpdateAsync(new HubRelease("1.5.0", TestServer.Downloads + "hub/1.5.0/AlviNixSetup.exe", HubExe.Length, Sha256(HubExe)), Quiet, default));
+        Assert.Empty(Directory.EnumerateDirectories(Path.Combine(root, "local", "Cylara", "Updates")));
+    }
+
+    [Theory]
+    [InlineData("1.6.0", true, true)]
+    [InlineData("1.5.9", true, false)]
+    [InlineData("1.6.0", false, false)]
+    public void Hub_setup_gets_the_one_click_flags_only_from_the_installed_Hub(string version, bool installedHub, bool flags)
+    {
+        var hub = Path.Combine(root, "local", "Cylara", "Hub", "AlviNix.exe");
+        var start = store.CreateHubSetupStartInfo(new HubRelease(version, "", 1, ""), "AlviNixSetup.exe", installedHub ? hub : "AlviNix.exe");
+        Assert.Equal(flags ? "--update-from-hub " + System.Diagnostics.Process.GetCurrentProcess().Id : "", start.Arguments);
+    }
+
     [Theory]
     [InlineData("{\"version\":\"1.6.0\",\"version\":\"1.6.0\",\"url\":\"https://cylara.example/downloads/hub/1.6.0/AlviNixSetup.exe\",\"size\":1,\"sha256\":\"%\"}")]
     [InlineData("{\"version\":\"1.6.0\",\"url\":\"https://cylara.example/downloads/hub/1.6.0/AlviNixSetup.exe\",\"size\":1,\"sha256\":\"%\",\"notes\":\"\"}")]
