@@ -1,9 +1,9 @@
 #!/usr/bin/env bash
 # Starts the stand-in for https://cylara.example, the maker's download server, which cannot be had
 # here. Run as root. It makes a CA and a certificate for cylara.example (once, in stubs/keys),
-# trusts the CA for Mono, points cylara.example at 127.0.0.1, fills stubs/served with the catalog
-# and its stand-in apps and a Hub release (a setup built with a higher version), then serves that folder over HTTPS until stopped. A file changed in
-# stubs/served is what the Hub gets next.
+# trusts the CA for Mono, points cylara.example at 127.0.0.1, fills stubs/served with the catalog,
+# its stand-in apps and a Hub release (this setup built with a higher version), then serves that
+# folder over HTTPS until stopped. A file changed in stubs/served is what the Hub gets next.
 set -e
 here=$(cd "$(dirname "$0")" && pwd)
 keys=$here/keys

@@ -900,11 +900,9 @@ internal sealed class HubForm : Form
             get
             {
 #if NET9_0_OR_GREATER
-#if NET9_0_OR_GREATER
 #pragma warning disable WFO5001
                 SetStyle(ControlStyles.ApplyThemingImplicitly, true);
 #pragma warning restore WFO5001
-#endif
 #endif
                 return base.CreateParams;
             }
