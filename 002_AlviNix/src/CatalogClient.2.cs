@@ -47,7 +47,8 @@ internal sealed class CatalogClient : IDisposable
             // other failure becomes "no update", while caller cancellation still propagates.
             return await FetchHubReleaseStrictAsync(installed, cancellation).WaitAsync(TimeSpan.FromSeconds(8), cancellation);
         }
-        catch (Exception exception) when (exception is not OperationCanceledException)
+        catch (Exception exception) when (exception is not OperationCanceledException ||
+            !cancellation.IsCancellationRequested)
         {
             return null;
         }

@@ -7,19 +7,22 @@ using AlviNix;
 
 namespace AlviNix.Tests;
 
-/// <summary>Answers each request with the bytes stored under its URL, or 404.</summary>
+/// <summary>Answers each request with the bytes stored under its URL, or 404; a stalled URL never answers.</summary>
 internal sealed class TestServer : HttpMessageHandler
 {
     internal const string Downloads = "https://cylara.example/downloads/";
     internal readonly Dictionary<string, byte[]> Files = new();
+    internal readonly HashSet<string> Stalled = new();
     internal int Requests;
 
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
     {
         Interlocked.Increment(ref Requests);
-        return Task.FromResult(Files.TryGetValue(request.RequestUri!.AbsoluteUri, out var body)
+        if (Stalled.Contains(request.RequestUri!.AbsoluteUri))
+            await Task.Delay(Timeout.Infinite, cancellation);
+        return Files.TryGetValue(request.RequestUri!.AbsoluteUri, out var body)
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) }
-            : new HttpResponseMessage(HttpStatusCode.NotFound));
+            : new HttpResponseMessage(HttpStatusCode.NotFound);
     }
 }
 
@@ -206,6 +209,13 @@ public sealed class HubTests : IDisposable
         server.Files[TestServer.Downloads + "hub-release.json"] = ReleaseJson("1.6.0", 10, Sha256(Notice));
         Assert.Equal("1.6.0", (await store.CheckHubUpdateStrictAsync(new Version(1, 5, 0), default))!.Version);
         Assert.Null(await store.CheckHubUpdateStrictAsync(new Version(1, 6, 0), default));
+    }
+
+    [Fact]
+    public async Task Hub_update_check_that_times_out_reports_no_update()
+    {
+        server.Stalled.Add(TestServer.Downloads + "hub-release.json");
+        Assert.Null(await store.CheckHubUpdateAsync(new Version(1, 5, 0), default));
     }
 
     [Fact]
