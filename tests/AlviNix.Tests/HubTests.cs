@@ -18,9 +18,10 @@ internal sealed class TestServer : HttpMessageHandler
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellation)
     {
         Interlocked.Increment(ref Requests);
-        if (Stalled.Contains(request.RequestUri!.AbsoluteUri))
+        var url = request.RequestUri!.AbsoluteUri;
+        if (Stalled.Contains(url))
             await Task.Delay(Timeout.Infinite, cancellation);
-        return Files.TryGetValue(request.RequestUri!.AbsoluteUri, out var body)
+        return Files.TryGetValue(url, out var body)
             ? new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(body) }
             : new HttpResponseMessage(HttpStatusCode.NotFound);
     }
