@@ -2,8 +2,6 @@ using System.Diagnostics;
 
 namespace AlviNix;
 
-internal sealed record ReleaseCatalog(List<CatalogApp> Apps);
-
 internal sealed partial class AppStore
 {
     private static readonly Version OneClickSetupVersion = new(1, 6, 0);
