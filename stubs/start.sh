@@ -52,9 +52,9 @@ cat > "$served/downloads/catalog.json" <<JSON
 JSON
 # The Hub release: this repository's setup, built with a higher version, and its manifest.
 hub_version=1.6.0
-dotnet build "$here/../003_CylaraSetup/AlviNixSetup.csproj" -c Release -p:Version=$hub_version -v quiet -nologo
+dotnet build "$here/../AlviNixSetup/AlviNixSetup.csproj" -c Release -p:Version=$hub_version -v quiet -nologo
 mkdir -p "$served/downloads/hub/$hub_version"
-cp "$here/../003_CylaraSetup/bin/Release/net48/AlviNixSetup.exe" "$served/downloads/hub/$hub_version/"
+cp "$here/../AlviNixSetup/bin/Release/net48/AlviNixSetup.exe" "$served/downloads/hub/$hub_version/"
 cat > "$served/downloads/hub-release.json" <<JSON
 { $(package hub/$hub_version AlviNixSetup.exe | sed 's/"file": "[^"]*", //'), "version": "$hub_version" }
 JSON
