@@ -27,7 +27,7 @@ internal sealed partial class AppStore
         ClearPreviousHubUpdates(root);
         var directory = Path.Combine(root, Guid.NewGuid().ToString("N"));
         Paths.EnsureDirectory(directory);
-        var executable = Path.Combine(directory, "AlviNixSetup.exe");
+        var executable = Path.Combine(directory, HubRelease.FileName);
         try
         {
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(cancellation);
@@ -37,13 +37,14 @@ internal sealed partial class AppStore
             if (response.Content.Headers.ContentLength is { } length && length != release.Size)
                 throw new InvalidDataException("The Hub setup size differs from the release manifest.");
             using var downloaded = await response.Content.ReadAsStreamAsync(timeout.Token);
-            await WriteVerifiedAsync(downloaded, executable, new(release.Url, "AlviNixSetup.exe",
+            await WriteVerifiedAsync(downloaded, executable, new(release.Url, HubRelease.FileName,
                 release.Sha256, release.Size), "Downloading Hub update", progress, timeout.Token);
             using (var checkedFile = File.OpenRead(executable))
                 CheckExecutable(checkedFile, windowsX64: true);
             // Tagging the file with its download URL lets Windows treat it as internet content
             // when launched through the shell.
-            MarkInternetOrigin(executable, release.Url); return executable;
+            MarkInternetOrigin(executable, release.Url);
+            return executable;
         }
         catch
         {

@@ -344,21 +344,21 @@ internal sealed partial class AppStore : IDisposable
         if (source.CanSeek && source.Length != expectedSize)
             throw new InvalidDataException("The file size differs from the catalog.");
         using var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var pool = System.Buffers.ArrayPool<byte>.Shared.Rent(256 * 1024);
+        var buffer = System.Buffers.ArrayPool<byte>.Shared.Rent(256 * 1024);
         try
         {
             long size = 0;
             int lastPercent = -1;
             int read;
-            while ((read = await source.ReadAsync(pool, cancellation)) != 0)
+            while ((read = await source.ReadAsync(buffer, cancellation)) != 0)
             {
                 size += read;
                 // Stops as soon as the stream runs past the catalog size, so an endless download
                 // cannot fill the disk.
                 if (size > expectedSize)
                     throw new InvalidDataException("The file exceeded its verified size.");
-                var chunk = pool.AsMemory(0, read);
-                hash.AppendData(pool, 0, read);
+                var chunk = buffer.AsMemory(0, read);
+                hash.AppendData(buffer, 0, read);
                 if (destination is not null)
                     await destination.WriteAsync(chunk, cancellation);
                 // Example: 50 MiB read of a 200 MiB package gives 25; progress is reported only
@@ -376,7 +376,7 @@ internal sealed partial class AppStore : IDisposable
         }
         finally
         {
-            System.Buffers.ArrayPool<byte>.Shared.Return(pool);
+            System.Buffers.ArrayPool<byte>.Shared.Return(buffer);
         }
     }
 

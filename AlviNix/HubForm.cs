@@ -579,9 +579,9 @@ internal sealed class HubForm : Form
 
     private Control CreateCard(CatalogApp app, InstalledApp? local)
     {
-        var detail = Products.GetValueOrDefault(app.Id, DefaultProduct);
-        var name = detail.Name ?? app.Name;
-        var summary = detail.Summary ?? app.Summary;
+        var product = Products.GetValueOrDefault(app.Id, DefaultProduct);
+        var name = product.Name ?? app.Name;
+        var summary = product.Summary ?? app.Summary;
         // Cards built during an operation get disabled buttons; RunAsync rebuilds them afterwards
         // to enable them again.
         var busy = operation is not null;
@@ -611,8 +611,8 @@ internal sealed class HubForm : Form
             using var pen = new Pen(Line);
             e.Graphics.DrawRectangle(pen, 0, 0, tile.ClientSize.Width - 1, tile.ClientSize.Height - 1);
         };
-        var cover = new AppCover(detail.Color, detail.Pattern) { Dock = DockStyle.Fill, Margin = Padding.Empty };
-        var artwork = new Emblem(detail.Artwork, detail.Color)
+        var cover = new AppCover(product.Color, product.Pattern) { Dock = DockStyle.Fill, Margin = Padding.Empty };
+        var artwork = new Emblem(product.Artwork, product.Color)
         {
             Size = new Size(LogicalToDeviceUnits(52), LogicalToDeviceUnits(52)),
             Location = new Point(LogicalToDeviceUnits(17), LogicalToDeviceUnits(24)),
@@ -654,11 +654,11 @@ internal sealed class HubForm : Form
         nameLabel.AutoEllipsis = true;
         nameLabel.TextAlign = ContentAlignment.MiddleLeft;
         info.Controls.Add(nameLabel, 0, 0);
-        var detailLabel = Caption(summary, Secondary, 9.5f);
-        detailLabel.AutoSize = false;
-        detailLabel.AutoEllipsis = true;
-        detailLabel.Dock = DockStyle.Fill;
-        info.Controls.Add(detailLabel, 0, 1);
+        var summaryLabel = Caption(summary, Secondary, 9.5f);
+        summaryLabel.AutoSize = false;
+        summaryLabel.AutoEllipsis = true;
+        summaryLabel.Dock = DockStyle.Fill;
+        info.Controls.Add(summaryLabel, 0, 1);
         tile.Controls.Add(info, 0, 1);
         var footer = new TableLayoutPanel
         {
