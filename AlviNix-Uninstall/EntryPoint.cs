@@ -28,11 +28,11 @@ namespace Cylara.Setup {
             }
 
             try {
-                string installedWorker = Path.GetFullPath(paths.Uninstaller);
+                string installedUninstaller = Path.GetFullPath(paths.Uninstaller);
                 string currentFile = Path.GetFullPath(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 // Only the copy inside the install folder relaunches itself; a copy run from
                 // anywhere else shows the removal window directly.
-                if (!string.Equals(installedWorker, currentFile, StringComparison.OrdinalIgnoreCase)) {
+                if (!string.Equals(installedUninstaller, currentFile, StringComparison.OrdinalIgnoreCase)) {
                     Application.Run(new SetupForm(paths, true));
                     return;
                 }

@@ -51,7 +51,7 @@ namespace Cylara.Setup
             catch (NotSupportedException) { return false; }
             catch (System.Security.SecurityException) { return false; }
             catch (System.ComponentModel.Win32Exception) { return false; }
-            catch (System.InvalidOperationException) { return false; }
+            catch (InvalidOperationException) { return false; }
         }
 
         static bool HubProcessMatchesOrExited(InstallPaths paths, int hubPid)
@@ -64,7 +64,7 @@ namespace Cylara.Setup
                     ProcessModule module = null;
                     try { module = hub.MainModule; }
                     catch (System.ComponentModel.Win32Exception) { }
-                    catch (System.InvalidOperationException) { }
+                    catch (InvalidOperationException) { }
                     // && binds tighter than ||, so this is true when the main module is the
                     // installed launcher, or when the process has exited by the time the check
                     // finishes. A live process whose module cannot be read counts as a mismatch.
@@ -361,7 +361,7 @@ namespace Cylara.Setup
         static void WaitForHubExit(InstallPaths paths, IProgress<string> progress)
         {
             var processes = Process.GetProcessesByName("AlviNix");
-            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
             try
             {
                 foreach (var process in processes)
@@ -374,7 +374,7 @@ namespace Cylara.Setup
                         location = module == null ? null : module.FileName;
                     }
                     catch (System.ComponentModel.Win32Exception) { continue; }
-                    catch (System.InvalidOperationException) { continue; }
+                    catch (InvalidOperationException) { continue; }
                     if (!string.Equals(location, paths.Launcher, StringComparison.OrdinalIgnoreCase)) continue;
                     Report(progress, "Waiting for Cylara Hub to close…");
                     // All matching processes share one 6.5 s budget measured from the start. A
@@ -522,19 +522,19 @@ namespace Cylara.Setup
             try
             {
                 link = ((dynamic)shell).CreateShortcut(shortcut);
-                dynamic currentsShortcut = link;
+                dynamic shellLink = link;
                 // An existing shortcut with this name that points elsewhere is never overwritten
                 // or deleted.
-                if (File.Exists(shortcut) && !string.Equals((string)currentsShortcut.TargetPath, paths.Launcher, StringComparison.OrdinalIgnoreCase))
+                if (File.Exists(shortcut) && !string.Equals((string)shellLink.TargetPath, paths.Launcher, StringComparison.OrdinalIgnoreCase))
                     throw new IOException("A different shortcut already uses this name.");
                 if (!create) File.Delete(shortcut);
                 else
                 {
-                    currentsShortcut.TargetPath = paths.Launcher;
-                    currentsShortcut.WorkingDirectory = paths.Hub;
-                    currentsShortcut.Description = "Open Cylara Hub";
-                    currentsShortcut.IconLocation = paths.Launcher + ",0";
-                    currentsShortcut.Save();
+                    shellLink.TargetPath = paths.Launcher;
+                    shellLink.WorkingDirectory = paths.Hub;
+                    shellLink.Description = "Open Cylara Hub";
+                    shellLink.IconLocation = paths.Launcher + ",0";
+                    shellLink.Save();
                 }
             }
             finally
